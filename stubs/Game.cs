@@ -215,12 +215,17 @@ public sealed class PlayerCosmetics : MonoBehaviour
         SetupColorsAllLogic();
     }
 
+    /// <summary>An index outside the manager's colour list leaves a material's colour as it was.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetupColorsAllLogic()
     {
+        List<SemiColor> colors = MetaManager.instance.colors;
         foreach (Cosmetic cosmetic in cosmeticEquipped)
         foreach (PlayerMaterial material in cosmetic.GetComponentsInChildren<PlayerMaterial>(true))
-            material.color = MetaManager.instance.colors[colorsEquipped[(int)material.cosmeticType]].color;
+        {
+            int index = colorsEquipped[(int)material.cosmeticType];
+            if (index >= 0 && index < colors.Count) material.color = colors[index].color;
+        }
     }
 
     public sealed class CosmeticParent
