@@ -212,12 +212,14 @@ public sealed class PlayerCosmetics : MonoBehaviour
     public void SetupColorsLogic(int[] colors)
     {
         colorsEquipped = colors;
-        SetupColorsAllLogic();
+        ColorCosmetics();
     }
 
-    /// <summary>An index outside the manager's colour list leaves a material's colour as it was.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupColorsAllLogic()
+    public void SetupColorsAllLogic() => ColorCosmetics();
+
+    /// <summary>An index outside the manager's colour list leaves a material's colour as it was.</summary>
+    private void ColorCosmetics()
     {
         List<SemiColor> colors = MetaManager.instance.colors;
         foreach (Cosmetic cosmetic in cosmeticEquipped)
