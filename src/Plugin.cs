@@ -41,11 +41,11 @@ public sealed class Plugin : BaseUnityPlugin
     /// which Awake checks.
     /// </summary>
     internal static readonly FieldInfo AssetId = typeof(CosmeticAsset).GetField(
-        "assetId", BindingFlags.Instance | BindingFlags.NonPublic);
+        "assetId", GameFields);
     private static readonly FieldInfo SaveReady = typeof(MetaManager).GetField(
-        "saveReady", BindingFlags.Instance | BindingFlags.NonPublic);
+        "saveReady", GameFields);
     private static readonly FieldInfo CosmeticUnlocks = typeof(MetaManager).GetField(
-        "cosmeticUnlocks", BindingFlags.Instance | BindingFlags.NonPublic);
+        "cosmeticUnlocks", GameFields);
 
     private void Awake()
     {
@@ -82,7 +82,7 @@ public sealed class Plugin : BaseUnityPlugin
         yield return new WaitUntil(() => MetaManager.instance && (bool)SaveReady.GetValue(MetaManager.instance));
         var manager = MetaManager.instance;
         var cosmetics = Cosmetics.AllCosmetics;
-        var pending = new System.Collections.Generic.HashSet<string>(AutoUnlockIds, System.StringComparer.Ordinal);
+        var pending = new HashSet<string>(AutoUnlockIds, StringComparer.Ordinal);
         // The loop index is the cosmetic's position in AllCosmetics, which is the value the unlock
         // list stores and checks.
         for (var index = 0; index < cosmetics.Count; index++)
@@ -99,7 +99,7 @@ public sealed class Plugin : BaseUnityPlugin
             {
                 continue;
             }
-            if (((System.Collections.Generic.List<int>)CosmeticUnlocks.GetValue(manager)).Contains(index))
+            if (((List<int>)CosmeticUnlocks.GetValue(manager)).Contains(index))
             {
                 Logger.LogInfo($"{cosmetic.assetName} already unlocked ({id}).");
                 continue;
