@@ -6,8 +6,6 @@
  * to the colour page through Harmony's prefix-to-postfix state. A headgear colour click is copied
  * into both channels. Each patch first checks that the channels exist and does nothing otherwise.
  */
-using System;
-using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
@@ -36,7 +34,7 @@ internal static class HeadgearColors
     {
         // One Harmony instance owns every patch here, so UnpatchSelf on failure removes any
         // patches applied before the exception.
-        var harmony = new Harmony("mivelor.Woolbeestiary.HeadgearColors");
+        var harmony = new Harmony(Info.Guid + ".HeadgearColors");
         // Any missing field or method throws here. Then installed stays false, so RegisterChannels
         // adds no channels, and the patches already applied are removed.
         try
@@ -74,7 +72,7 @@ internal static class HeadgearColors
         for (var index = 0; index < ItemIds.Length; index++)
         {
             // Each clone copies the headgear type asset's settings and then gets its own type
-            // number. With HeadgearType as 3, antennae becomes type 4 and horns type 5.
+            // number: antennae becomes HeadgearType + 1 and horns HeadgearType + 2.
             var asset = UnityEngine.Object.Instantiate(headgear);
             asset.type = (SemiFunc.CosmeticType)(FirstItemIndex + index);
             asset.name = "Headgear Color - " + ItemIds[index];
