@@ -29,7 +29,7 @@ internal static class CosmeticSlots
     /// </summary>
     private static readonly int SlotIndex = Enum.GetValues(typeof(SemiFunc.CosmeticType)).Length;
     private static readonly SemiFunc.CosmeticType
-        SlotType = (SemiFunc.CosmeticType)SlotIndex;
+        BackpackType = (SemiFunc.CosmeticType)SlotIndex;
 
     /// <summary>
     /// Each type is one index after the previous one. EnsureSlot can only append at index SlotIndex
@@ -39,7 +39,7 @@ internal static class CosmeticSlots
         EyesType = (SemiFunc.CosmeticType)(SlotIndex + 1),
         HeadgearType = (SemiFunc.CosmeticType)(SlotIndex + 2);
 
-    private const string AssetIdPrefix = "woolbeestiary:backpack-";
+    private const string BackpackAssetIdPrefix = "woolbeestiary:backpack-";
 
     private const string HeadgearAssetIdPrefix = "woolbeestiary:headgear-";
 
@@ -47,7 +47,7 @@ internal static class CosmeticSlots
     private const SemiFunc.CosmeticType Eyewear = (SemiFunc.CosmeticType)18;
     private const SemiFunc.CosmeticType Hat = SemiFunc.CosmeticType.Hat;
     private static ManualLogSource? logger;
-    private static CosmeticTypeAsset? slot, eyes, headgear;
+    private static CosmeticTypeAsset? backpack, eyes, headgear;
     /// <summary>
     /// Each ref returned by these accessors is the MetaManager's own field, so resizing through it
     /// replaces the manager's array or list.
@@ -153,8 +153,8 @@ internal static class CosmeticSlots
             AssignHeadgearSlot(manager, asset, id);
             return;
         }
-        if (!id.StartsWith(AssetIdPrefix, StringComparison.Ordinal) ||
-            asset.type == SlotType) return;
+        if (!id.StartsWith(BackpackAssetIdPrefix, StringComparison.Ordinal) ||
+            asset.type == BackpackType) return;
         // A backpack authored as FaceMask becomes Body Top first. If the slot then can't be
         // created, it stays Body Top rather than reverting to FaceMask.
         if (asset.type == SemiFunc.CosmeticType.FaceMask)
@@ -165,9 +165,9 @@ internal static class CosmeticSlots
                 "Set " + id + " to Body Top in Unity to use the backpack slot.");
             return;
         }
-        if (EnsureSlot(manager, BodyTop, SlotType, "Backpacks", ref slot))
+        if (EnsureSlot(manager, BodyTop, BackpackType, "Backpacks", ref backpack))
         {
-            asset.type = SlotType;
+            asset.type = BackpackType;
             logger!.LogInfo("Registered " + id + " in Backpacks.");
         }
         else
@@ -236,7 +236,7 @@ internal static class CosmeticSlots
     /// The &amp;&amp; order matters: Eyes is attempted only after Backpacks holds SlotIndex.
     /// </summary>
     private static bool EnsureEyesSlot(MetaManager manager) =>
-        EnsureSlot(manager, BodyTop, SlotType, "Backpacks", ref slot) &&
+        EnsureSlot(manager, BodyTop, BackpackType, "Backpacks", ref backpack) &&
             EnsureSlot(manager, Eyewear, EyesType, "Eyes", ref eyes);
 
     /// <summary>
@@ -270,7 +270,7 @@ internal static class CosmeticSlots
                 addedSlot = UnityEngine.Object.Instantiate(template);
                 addedSlot.type = type;
                 addedSlot.name = "Cosmetic Type - " +
-                    (type == SlotType ? "Backpack" : label);
+                    (type == BackpackType ? "Backpack" : label);
                 addedSlot.typeName = label;
                 addedSlot.localizedName = ScriptableObject
                     .CreateInstance<LocalizedAsset>();
@@ -304,7 +304,7 @@ internal static class CosmeticSlots
     {
         if (!__0) return;
         SemiFunc.CosmeticType type = __0.type, templateType;
-        if (type == SlotType) templateType = BodyTop;
+        if (type == BackpackType) templateType = BodyTop;
         else if (type == EyesType) templateType = Eyewear;
         else if (type == HeadgearType) templateType = Hat;
         else return;
@@ -344,10 +344,10 @@ internal static class CosmeticSlots
         if (__0 is not null && __0.Length >= HeadgearColors.FirstItemIndex &&
             __0.Length < colorCount)
         {
-            int avatarValue = __0[(int)HeadgearType];
+            int headgearColor = __0[(int)HeadgearType];
             int old = __0.Length;
             Array.Resize(ref __0, colorCount);
-            Array.Fill(__0, avatarValue, old, colorCount - old);
+            Array.Fill(__0, headgearColor, old, colorCount - old);
         }
     }
 
@@ -385,7 +385,7 @@ internal static class CosmeticSlots
     private static void ExtendSavedPresets()
     {
         MetaManager? manager = MetaManager.instance;
-        if (!manager || !slot) return;
+        if (!manager || !backpack) return;
         ExtendManagerColors(manager);
         InheritHeadgearColor(equippedColors.Invoke(manager));
         InheritHeadgearColor(previewColors.Invoke(manager));
@@ -396,12 +396,12 @@ internal static class CosmeticSlots
                 // Presets with at least SlotIndex entries are padded. Entries from
                 // HeadgearColors.FirstItemIndex onward take the preset's Headgear value, or 0 if
                 // the preset is too short to have one. Earlier new entries get 0.
-                int bodyColor = preset.Count > (int)HeadgearType ?
+                int headgearColor = preset.Count > (int)HeadgearType ?
                     preset[(int)HeadgearType] : 0;
                 while (preset.Count < colorCount)
                     preset.Add(
                         preset.Count >= HeadgearColors.FirstItemIndex
-                            ? bodyColor
+                            ? headgearColor
                             : 0);
             }
         }
@@ -431,8 +431,8 @@ internal static class CosmeticSlots
             Justification = "Harmony sentinel for static target methods.")]
         LocalizedAsset? __instance, ref string __result)
     {
-        if (slot && __instance == slot.localizedName)
-            __result = slot.typeName!;
+        if (backpack && __instance == backpack.localizedName)
+            __result = backpack.typeName!;
         else if (eyes && __instance == eyes.localizedName)
             __result = eyes.typeName!;
         else if (headgear && __instance == headgear.localizedName)
