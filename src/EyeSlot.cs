@@ -35,7 +35,7 @@ internal static class EyeSlot
 
     private static AccessTools.FieldRef<CosmeticAsset, Sprite> icon = null!;
 
-    private static AccessTools.FieldRef<Cosmetic, CosmeticAsset> getAsset = null!;
+    private static AccessTools.FieldRef<Cosmetic, CosmeticAsset> cosmeticAsset = null!;
 
     /// <summary>
     /// Set only after all three postfixes are applied. CosmeticSlots sends eye assets to the Eyes
@@ -49,7 +49,7 @@ internal static class EyeSlot
         try
         {
             icon = AccessTools.FieldRefAccess<CosmeticAsset, Sprite>("icon");
-            getAsset = AccessTools.FieldRefAccess<Cosmetic, CosmeticAsset>("cosmeticAsset");
+            cosmeticAsset = AccessTools.FieldRefAccess<Cosmetic, CosmeticAsset>("cosmeticAsset");
             HarmonyMethod refresh = new(typeof(EyeSlot), nameof(Refresh));
             foreach (string name in new[]
                      {
@@ -170,7 +170,7 @@ internal static class EyeSlot
 
         // A cosmetic without a MeshFilter gives a null mesh, and the pupils then keep their
         // original mesh while still taking the tint.
-        CosmeticAsset asset = getAsset(eyes);
+        CosmeticAsset asset = cosmeticAsset(eyes);
         MeshFilter? filter = eyes.GetComponent<MeshFilter>();
         Mesh? mesh = filter ? filter.sharedMesh : null;
         Color? tint = asset.tintable ? GetTint(asset, ___colorsEquipped) : null;
