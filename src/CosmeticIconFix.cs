@@ -40,5 +40,5 @@ internal static class CosmeticIconFix
     /// </summary>
     private static bool HasAvatar(
         bool ___iconCreation, [SuppressMessage("Style", "IDE1006")] PlayerCosmetics ___playerCosmetics) =>
-        !___iconCreation || (bool)___playerCosmetics;
+        !___iconCreation || ___playerCosmetics;
 }
