@@ -37,7 +37,7 @@ foreach ((string id, SemiFunc.CosmeticType type) in cosmetics)
 BundleLoader.FinishLoading();
 manager.Load(new MetaSave
 {
-    cosmeticUnlocks = [.. manager.cosmeticAssets.FindAll(asset => unlocked.Contains(asset.assetId)).Select(asset => manager.cosmeticAssets.IndexOf(asset))],
+    cosmeticUnlocks = [.. Enumerable.Range(0, manager.cosmeticAssets.Count).Where(index => unlocked.Contains(manager.cosmeticAssets[index].assetId))],
 });
 PlayerLoop.RunFrame();
 
